@@ -209,7 +209,7 @@ public sealed class ExtractionConfirmationService
         if (_config.UsesExtractionPointButton && ExtractionPointAccess.ButtonActiveRef!(instance))
         {
             ReleaseStaticGrabObjectGrabbers(instance.buttonGrabObject);
-            ExtractionPointAccess.ButtonToggle!(instance, false);
+            ExtractionPointAccess.ButtonToggle(instance, false);
             ExtractionPointAccess.ButtonPressedRef!(instance) = true;
             ExtractionPointAccess.ButtonPressEvalRef!(instance) = 0f;
             if (instance.soundButton != null && instance.button != null)
