@@ -60,10 +60,11 @@ namespace ExtractionButtonMod.Tests
         /// <summary>
         /// A level after its setup, and generated.
         /// </summary>
-        public ExtractionLevel Level(bool shop = false)
+        public ExtractionLevel Level(bool shop = false, Action<ExtractionLevel> beforeGeneration = null)
         {
             _level = new ExtractionLevel(shop);
             _level.Point.ShopSetup();
+            beforeGeneration?.Invoke(_level);
             SemiFunc.levelGenerated = true;
             _level.Frames(1);
             return _level;
