@@ -12,7 +12,7 @@ namespace ExtractionButtonMod.Tests
         [InlineData(null, true, true, true)]
         [InlineData("Enabled = false", false, false, false)]
         [InlineData("ButtonMode = ExtractionPointButton", false, false, false)]
-        public void Setup_KeepsPedestalOnNormalLevels_ElseRunsTheGamesSetup(string config, bool shop, bool pedestalShown, bool isShop)
+        public void Setup_KeepsPedestalOnNormalLevels_ElseRunsTheGamesSetup(string? config, bool shop, bool pedestalShown, bool isShop)
         {
             using ModHost host = ModHost.Loaded(config);
 
@@ -25,7 +25,7 @@ namespace ExtractionButtonMod.Tests
         [Theory]
         [InlineData(null, State.Active)]
         [InlineData("Enabled = false", State.Success)]
-        public void HaulAtGoal_DoesNotExtractByItself(string config, State expected)
+        public void HaulAtGoal_DoesNotExtractByItself(string? config, State expected)
         {
             using ModHost host = ModHost.Loaded(config);
             ExtractionLevel level = host.ActiveLevel(5000, 5000);
@@ -51,7 +51,7 @@ namespace ExtractionButtonMod.Tests
         [InlineData("ButtonMode = Both", true)]
         [InlineData("ButtonMode = ExtractionPointButton", true)]
         [InlineData("ButtonMode = ShopPedestalButton", false)]
-        public void MachineButton_IsRearmedOnceTheTubeIsDown(string config, bool armed)
+        public void MachineButton_IsRearmedOnceTheTubeIsDown(string? config, bool armed)
         {
             using ModHost host = ModHost.Loaded(config);
             ExtractionLevel level = host.Level();
@@ -123,7 +123,7 @@ namespace ExtractionButtonMod.Tests
         [InlineData(null, false, false)]
         [InlineData(null, true, true)]
         [InlineData("ButtonMode = ShopPedestalButton", true, false)]
-        public void MachineButton_LeavesIdleLockedOrUnusedButtonsToTheGame(string config, bool active, bool locked)
+        public void MachineButton_LeavesIdleLockedOrUnusedButtonsToTheGame(string? config, bool active, bool locked)
         {
             using ModHost host = ModHost.Loaded(config);
             ExtractionLevel level = active ? host.ActiveLevel(5000, 5000) : host.Level();

@@ -45,8 +45,10 @@ public class ExtractionPoint : MonoBehaviour
     private Material buttonOriginalMaterial;
     private bool buttonActive;
     private float buttonDenyCooldown;
+#pragma warning disable CS0169 // Only the mod uses these, by reflection.
     private bool buttonPressed;
     private float buttonPressEval;
+#pragma warning restore CS0169
     private Vector3 buttonOriginalPosition;
     private bool shopButtonAnimation;
     private float shopButtonAnimationEval;
