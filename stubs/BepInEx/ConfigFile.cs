@@ -41,8 +41,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             T value = defaultValue;
-            bool isNew = !_fileValues.TryGetValue((section, key), out string text);
-            if (!isNew)
+            if (_fileValues.TryGetValue((section, key), out string text))
             {
                 try
                 {
@@ -50,15 +49,14 @@ namespace BepInEx.Configuration
                 }
                 catch (System.Exception)
                 {
-                    // An unreadable value falls back to the default.
-                    value = defaultValue;
+                    // An unreadable value leaves the default in place.
                 }
-            }
 
-            string written = value is bool flag ? (flag ? "true" : "false") : value.ToString();
-            _bound.Add((section, key, description, isNew ? written : text));
-            if (isNew)
+                _bound.Add((section, key, description, text));
+            }
+            else
             {
+                _bound.Add((section, key, description, value is bool flag ? (flag ? "true" : "false") : value.ToString()));
                 Save();
             }
 
