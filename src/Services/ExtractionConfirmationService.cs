@@ -42,7 +42,7 @@ public sealed class ExtractionConfirmationService
 
         // After this, every method here treats the point as a normal extraction point, since they
         // all bail out on shop points.
-        ExtractionPointAccess.IsShopRef!(instance) = false;
+        ExtractionPointAccess.IsShopRef(instance) = false;
         if (instance.shopStation != null)
         {
             instance.shopStation.gameObject.SetActive(true);
@@ -54,13 +54,13 @@ public sealed class ExtractionConfirmationService
 
     public void PreventAutomaticExtraction(ExtractionPoint instance)
     {
-        if (!_config.Enabled.Value || ExtractionPointAccess.IsShopRef!(instance))
+        if (!_config.Enabled.Value || ExtractionPointAccess.IsShopRef(instance))
         {
             return;
         }
 
         // Block any automatic success trigger
-        ExtractionPointAccess.SuccessDelayRef!(instance) = 10f;
+        ExtractionPointAccess.SuccessDelayRef(instance) = 10f;
     }
 
     /// <summary>
@@ -83,7 +83,7 @@ public sealed class ExtractionConfirmationService
     /// </summary>
     public void UpdateMainButtonInActiveState(ExtractionPoint instance)
     {
-        if (!_config.Enabled.Value || ExtractionPointAccess.IsShopRef!(instance))
+        if (!_config.Enabled.Value || ExtractionPointAccess.IsShopRef(instance))
         {
             return;
         }
@@ -104,26 +104,26 @@ public sealed class ExtractionConfirmationService
             return;
         }
 
-        if (ExtractionPointAccess.TubeSlamDownEvalRef!(instance) < 1f)
+        if (ExtractionPointAccess.TubeSlamDownEvalRef(instance) < 1f)
         {
             return;
         }
 
-        if (ExtractionPointAccess.ButtonDenyCooldownRef!(instance) > 0f)
+        if (ExtractionPointAccess.ButtonDenyCooldownRef(instance) > 0f)
         {
             return;
         }
 
         // The reset runs only while the button is inactive, so it happens once per re-arm rather
         // than every frame.
-        if (!ExtractionPointAccess.ButtonActiveRef!(instance))
+        if (!ExtractionPointAccess.ButtonActiveRef(instance))
         {
-            ExtractionPointAccess.ButtonPressedRef!(instance) = false;
-            ExtractionPointAccess.ButtonPressEvalRef!(instance) = 0f;
+            ExtractionPointAccess.ButtonPressedRef(instance) = false;
+            ExtractionPointAccess.ButtonPressEvalRef(instance) = 0f;
             if (instance.button != null)
             {
-                instance.button.transform.localPosition = ExtractionPointAccess.ButtonOriginalPositionRef!(instance);
-                var mat = ExtractionPointAccess.ButtonOriginalMaterialRef!(instance);
+                instance.button.transform.localPosition = ExtractionPointAccess.ButtonOriginalPositionRef(instance);
+                var mat = ExtractionPointAccess.ButtonOriginalMaterialRef(instance);
                 if (mat != null)
                 {
                     instance.button.material = mat;
@@ -137,7 +137,7 @@ public sealed class ExtractionConfirmationService
             {
                 instance.buttonGrabObject.enabled = true;
             }
-            ExtractionPointAccess.ButtonActiveRef!(instance) = true;
+            ExtractionPointAccess.ButtonActiveRef(instance) = true;
         }
     }
 
@@ -146,7 +146,7 @@ public sealed class ExtractionConfirmationService
     /// </summary>
     public bool TryHandleMainButtonClick(ExtractionPoint instance)
     {
-        if (!_config.Enabled.Value || ExtractionPointAccess.IsShopRef!(instance) || !_config.UsesExtractionPointButton)
+        if (!_config.Enabled.Value || ExtractionPointAccess.IsShopRef(instance) || !_config.UsesExtractionPointButton)
         {
             return true;
         }
@@ -167,7 +167,7 @@ public sealed class ExtractionConfirmationService
         // press is ignored.
         ReleaseStaticGrabObjectGrabbers(instance.buttonGrabObject);
 
-        if (ExtractionPointAccess.TubeSlamDownEvalRef!(instance) < 1f)
+        if (ExtractionPointAccess.TubeSlamDownEvalRef(instance) < 1f)
         {
             return false;
         }
@@ -178,7 +178,7 @@ public sealed class ExtractionConfirmationService
 
     public bool TryHandleShopButtonClick(ExtractionPoint instance)
     {
-        if (!_config.Enabled.Value || ExtractionPointAccess.IsShopRef!(instance))
+        if (!_config.Enabled.Value || ExtractionPointAccess.IsShopRef(instance))
         {
             return true;
         }
@@ -190,7 +190,7 @@ public sealed class ExtractionConfirmationService
         }
 
         if (!ExtractionPointAccess.StateIs(instance, ExtractionPoint.State.Active) ||
-            ExtractionPointAccess.TubeSlamDownEvalRef!(instance) < 1f)
+            ExtractionPointAccess.TubeSlamDownEvalRef(instance) < 1f)
         {
             return false;
         }
@@ -201,17 +201,17 @@ public sealed class ExtractionConfirmationService
 
     public void TriggerButtonPushVisuals(ExtractionPoint instance)
     {
-        if (!_config.Enabled.Value || ExtractionPointAccess.IsShopRef!(instance))
+        if (!_config.Enabled.Value || ExtractionPointAccess.IsShopRef(instance))
         {
             return;
         }
 
-        if (_config.UsesExtractionPointButton && ExtractionPointAccess.ButtonActiveRef!(instance))
+        if (_config.UsesExtractionPointButton && ExtractionPointAccess.ButtonActiveRef(instance))
         {
             ReleaseStaticGrabObjectGrabbers(instance.buttonGrabObject);
             ExtractionPointAccess.ButtonToggle(instance, false);
-            ExtractionPointAccess.ButtonPressedRef!(instance) = true;
-            ExtractionPointAccess.ButtonPressEvalRef!(instance) = 0f;
+            ExtractionPointAccess.ButtonPressedRef(instance) = true;
+            ExtractionPointAccess.ButtonPressEvalRef(instance) = 0f;
             if (instance.soundButton != null && instance.button != null)
             {
                 instance.soundButton.Play(instance.button.transform.position);
@@ -222,15 +222,15 @@ public sealed class ExtractionConfirmationService
         // through.
         if (_config.UsesShopPedestalButton &&
             instance.shopButton != null &&
-            !ExtractionPointAccess.ShopButtonAnimationRef!(instance))
+            !ExtractionPointAccess.ShopButtonAnimationRef(instance))
         {
             instance.shopButton.localScale = new Vector3(1f, 0.1f, 1f);
             if (instance.soundButton != null)
             {
                 instance.soundButton.Play(instance.shopButton.position);
             }
-            ExtractionPointAccess.ShopButtonAnimationEvalRef!(instance) = 0f;
-            ExtractionPointAccess.ShopButtonAnimationRef!(instance) = true;
+            ExtractionPointAccess.ShopButtonAnimationEvalRef(instance) = 0f;
+            ExtractionPointAccess.ShopButtonAnimationRef(instance) = true;
         }
     }
 
@@ -240,7 +240,7 @@ public sealed class ExtractionConfirmationService
     /// </summary>
     public void UpdateConfirmationButtonAnimation(ExtractionPoint instance)
     {
-        if (!_config.Enabled.Value || ExtractionPointAccess.IsShopRef!(instance))
+        if (!_config.Enabled.Value || ExtractionPointAccess.IsShopRef(instance))
         {
             return;
         }
@@ -255,18 +255,18 @@ public sealed class ExtractionConfirmationService
             return;
         }
 
-        if (!ExtractionPointAccess.ButtonPressedRef!(instance) || instance.button == null)
+        if (!ExtractionPointAccess.ButtonPressedRef(instance) || instance.button == null)
         {
             return;
         }
 
-        ref float pressEval = ref ExtractionPointAccess.ButtonPressEvalRef!(instance);
+        ref float pressEval = ref ExtractionPointAccess.ButtonPressEvalRef(instance);
         // The frame after eval reaches 1, the button snaps back to its original position and the
         // pressed flag clears.
         if (pressEval >= 1f)
         {
-            ExtractionPointAccess.ButtonPressedRef!(instance) = false;
-            instance.button.transform.localPosition = ExtractionPointAccess.ButtonOriginalPositionRef!(instance);
+            ExtractionPointAccess.ButtonPressedRef(instance) = false;
+            instance.button.transform.localPosition = ExtractionPointAccess.ButtonOriginalPositionRef(instance);
             return;
         }
 
@@ -274,7 +274,7 @@ public sealed class ExtractionConfirmationService
         // most 0.1 local z scaled by the curve, and a missing curve means no depression.
         pressEval = Mathf.Min(1f, pressEval + 8f * Time.deltaTime);
         float depressValue = instance.buttonPressAnimationCurve != null ? instance.buttonPressAnimationCurve.Evaluate(pressEval) : 0f;
-        Vector3 basePos = ExtractionPointAccess.ButtonOriginalPositionRef!(instance);
+        Vector3 basePos = ExtractionPointAccess.ButtonOriginalPositionRef(instance);
         instance.button.transform.localPosition = new Vector3(basePos.x, basePos.y, basePos.z - 0.1f * depressValue);
     }
 
@@ -285,7 +285,7 @@ public sealed class ExtractionConfirmationService
 
         if (SemiFunc.GameEventIsHalloween())
         {
-            var tower = ExtractionPointAccess.HalloweenTowerRef!(instance);
+            var tower = ExtractionPointAccess.HalloweenTowerRef(instance);
             // A waiting Halloween tower ends the extraction as Complete without looking at the
             // haul.
             if (tower != null && ExtractionPointAccess.IsHalloweenTowerWaiting(tower))
@@ -295,9 +295,9 @@ public sealed class ExtractionConfirmationService
             }
         }
 
-        int haul = ExtractionPointAccess.HaulCurrentRef!(instance);
+        int haul = ExtractionPointAccess.HaulCurrentRef(instance);
         int goal = instance.haulGoal;
-        bool fetched = ExtractionPointAccess.HaulGoalFetchedRef!(instance);
+        bool fetched = ExtractionPointAccess.HaulGoalFetchedRef(instance);
 
         // Success needs the goal fetched and haul at least goal. With goal 5000, a haul of 5000
         // succeeds and 4999 ends as Complete.
@@ -320,7 +320,7 @@ public sealed class ExtractionConfirmationService
             return;
         }
 
-        PhotonView photonView = ExtractionPointAccess.StaticGrabPhotonViewRef!(grabObject);
+        PhotonView photonView = ExtractionPointAccess.StaticGrabPhotonViewRef(grabObject);
         if (photonView == null)
         {
             return;
