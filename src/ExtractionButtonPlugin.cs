@@ -8,10 +8,9 @@ using ExtractionButtonMod.Services;
 namespace ExtractionButtonMod;
 
 /// <summary>
-/// The GUID here is repeated below as the Harmony id and as the self-skip in the conflict check, so
-/// all three must change together.
+/// The plugin's GUID is also the Harmony id and the self-skip in the conflict check.
 /// </summary>
-[BepInPlugin("com.user.repo.extractionbutton", "Extraction Button Confirm", "1.0.1")]
+[BepInPlugin(PluginInfo.PluginGuid, PluginInfo.PluginName, "1.0.1")]
 public sealed class ExtractionButtonPlugin : BaseUnityPlugin
 {
     public ModConfig ModConfig { get; private set; }
@@ -31,7 +30,7 @@ public sealed class ExtractionButtonPlugin : BaseUnityPlugin
         // first fires.
         ExtractionPointPatches.Initialize(confirmationService);
 
-        _harmony = new Harmony("com.user.repo.extractionbutton");
+        _harmony = new Harmony(PluginInfo.PluginGuid);
         _harmony.PatchAll(typeof(ExtractionPointPatches));
 
         CheckForConflictingPlugins();
@@ -57,7 +56,7 @@ public sealed class ExtractionButtonPlugin : BaseUnityPlugin
             }
 
             // Skips this plugin's own entry so it never warns about itself.
-            if (metadata.GUID == "com.user.repo.extractionbutton")
+            if (metadata.GUID == PluginInfo.PluginGuid)
             {
                 continue;
             }
