@@ -25,10 +25,9 @@ public sealed class ExtractionButtonPlugin : BaseUnityPlugin
         Instance = this;
         ModConfig = new ModConfig(Config);
 
-        var confirmationService = new ExtractionConfirmationService(ModConfig, Logger);
         // The service is handed to the patches before PatchAll, so it is in place when any patch
         // first fires.
-        ExtractionPointPatches.Initialize(confirmationService);
+        ExtractionPointPatches.Initialize(new ExtractionConfirmationService(ModConfig, Logger));
 
         _harmony = new Harmony(PluginInfo.PluginGuid);
         _harmony.PatchAll(typeof(ExtractionPointPatches));
